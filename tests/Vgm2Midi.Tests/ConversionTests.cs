@@ -1,0 +1,123 @@
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using Xunit;
+using static Vgm2Midi.Tests.Vgm;
+
+namespace Vgm2Midi.Tests
+{
+    public class ConversionTests
+    {
+        // Tone periods of A440 (key 69) and A880 (key 81) at the PSG clock.
+        const int A440 = 254;
+        const int A880 = 127;
+
+        static byte[] TwoTones( )
+        {
+            return new[] { Tone( 0, A440 ), Level( 0, 0 ), Wait( 100 ), Tone( 1, A880 ), Level( 1, 0 ), new byte[] { 0x4F, 0x21 },
+                           Wait( 200 ), Level( 0, 15 ), Wait( 200 ), Level( 1, 15 ), Wait( 10 ), new byte[] { 0x66 } }.SelectMany( b => b ).ToArray( );
+        }
+
+        [Fact]
+        public void PsgTonesBecomeNotesOnTheirChannels( )
+        {
+            var Events = Convert( File( TwoTones( ) ) );
+
+            Assert.Equal( new[] { "0 on 0 69", "100 on 1 81", "300 off 0 69", "500 off 1 81" }, Keys( Events, true ) );
+            Assert.Equal( 120, Events.First( e => e.Kind == 0x90 ).Data2 );
+
+            // Game Gear stereo: channel 0 on the right only, channel 1 on the left only (plus its default 32).
+            Assert.Equal( new[] { "0 127", "1 32" }, Controllers( Events, 0x0A ).Select( e => e.Channel + " " + e.Data2 ) );
+        }
+
+        [Fact]
+        public void Ym2413ChannelsPlayTheirInstruments( )
+        {
+            // F-number 290, block 4, key on: A440 at the NTSC clock.
+            byte[] Data = new[] { Ym( 0x10, 290 & 0xFF ), Ym( 0x30, 0x10 ), Ym( 0x20, 0x18 | 290 >> 8 ), Wait( 1000 ), Ym( 0x20, 0 ), Wait( 100 ),
+                                  Ym( 0x11, 290 & 0xFF ), Ym( 0x31, 0x60 ), Ym( 0x21, 0x18 | 290 >> 8 ), Wait( 100 ),
+                                  Ym( 0x01, 0x02 ), Ym( 0x12, 290 & 0xFF ), Ym( 0x32, 0x00 ), Ym( 0x22, 0x18 | 290 >> 8 ), Wait( 100 ), new byte[] { 0x66 } }
+                                  .SelectMany( b => b ).ToArray( );
+
+            var Events = Convert( File( Data, Ym2413Clock: 3579545 ) );
+
+            // Violin on channel 4; the oboe's carrier and a user instrument with MULT 2 play an octave up.
+            Assert.Equal( new[] { "0 on 4 69", "1000 off 4 69", "1100 on 5 81", "1200 on 6 81" }, Keys( Events, true ) );
+            Assert.Equal( new[] { "4 40", "5 68", "6 4" }, Events.Where( e => e.Kind == 0xC0 && e.Channel >= 4 ).Select( e => e.Channel + " " + e.Data1 ) );
+            Assert.Equal( 127, Events.First( e => e.Kind == 0x90 ).Data2 );
+        }
+
+        [Fact]
+        public void VgzConvertsLikeVgmAndShowsTags( )
+        {
+            string Folder = NewFolder( );
+            byte[] Bytes = File( TwoTones( ), Gd3: new[] { "Track", "", "Game", "", "Sega Master System", "", "Author", "", "1986", "Me", "" } );
+            System.IO.File.WriteAllBytes( Path.Combine( Folder, "plain.vgm" ), Bytes );
+
+            using ( var Zipped = new GZipStream( System.IO.File.Create( Path.Combine( Folder, "zipped.vgz" ) ), CompressionMode.Compress ) )
+            {
+                Zipped.Write( Bytes );
+            }
+
+            Run( Folder, "plain.vgm" );
+            Assert.Contains( "Converting: Game - Track [Author]", Run( Folder, "zipped.vgz" ) );
+
+            byte[] Midi = System.IO.File.ReadAllBytes( Path.Combine( Folder, "zipped.mid" ) );
+            Assert.Equal( System.IO.File.ReadAllBytes( Path.Combine( Folder, "plain.mid" ) ), Midi );
+            Assert.Equal( 4, Keys( ReadMidi( Midi ) ).Count );
+        }
+
+        [Theory]
+        [InlineData( false )]
+        [InlineData( true )]
+        public void SwitchesAndDefaultsSetPatchesKeysPanAndVolume( bool FromDefaults )
+        {
+            string Folder = NewFolder( );
+            System.IO.File.WriteAllBytes( Path.Combine( Folder, "song.vgm" ), File( TwoTones( ) ) );
+            string Output;
+
+            if ( FromDefaults )
+            {
+                System.IO.File.WriteAllText( Path.Combine( Folder, "defaults.txt" ),
+                    "; my defaults\nInstrument0 = 1\ninstrument1=2\ninstrument2=3\ninstrument3=4\na440=57\n" +
+                    "stereo0=10\nstereo1=20\nstereo2=30\nstereo3=40\nvolume0=100\nvolume1=90 ; quieter\nvolume2=80\nvolume3=70\nbogus=1\n" );
+                Output = Run( Folder, "song.vgm" );
+                Assert.Contains( "Variable bogus not understood.", Output );
+                Assert.Contains( "Defaults loaded.", Output );
+            }
+            else
+            {
+                Output = Run( Folder, "-i", "1", "2", "3", "4", "-a", "57", "-s", "10", "20", "30", "40", "-v", "100", "90", "80", "70", "song.vgm" );
+            }
+
+            var Events = ReadMidi( System.IO.File.ReadAllBytes( Path.Combine( Folder, "song.mid" ) ) );
+
+            Assert.Equal( new[] { "0 0", "1 1", "2 2", "3 3" }, Events.Where( e => e.Kind == 0xC0 ).Select( e => e.Channel + " " + e.Data1 ) );
+            Assert.Equal( new[] { "on 0 57", "on 1 69", "off 0 57", "off 1 69" }, Keys( Events ) );
+
+            // Channel 0 starts at the centre shifted by its stereo width, then the Game Gear stereo pans it hard right.
+            Assert.Equal( new[] { "0 74", "0 127", "1 20" }, Controllers( Events, 0x0A ).Select( e => e.Channel + " " + e.Data2 ) );
+            Assert.Equal( new[] { "0 100", "1 90" }, Controllers( Events, 0x07 ).Skip( 16 ).Select( e => e.Channel + " " + e.Data2 ) );
+        }
+
+        [Fact]
+        public void BadCommandsAndFilesAreReported( )
+        {
+            string Folder = NewFolder( );
+
+            Assert.Contains( "Please see readme.htm for instructions!", Run( Folder ) );
+            Assert.Contains( "-i switch requires four following arguments!", Run( Folder, "-i", "1", "2", "song.vgm" ) );
+            Assert.Contains( "Command-line error:", Run( Folder, "-l", "many", "song.vgm" ) );
+            Assert.Contains( "No filename specified!", Run( Folder, "-a", "60" ) );
+
+            // A gzipped file that holds no VGM.
+            using ( var Zipped = new GZipStream( System.IO.File.Create( Path.Combine( Folder, "song.vgz" ) ), CompressionMode.Compress ) )
+            {
+                Zipped.Write( "RIFF and more"u8 );
+            }
+
+            Assert.Contains( "Error loading VGM file: File does not have a valid VGM header.", Run( Folder, "song.vgz" ) );
+            Assert.False( System.IO.File.Exists( Path.Combine( Folder, "song.mid" ) ) );
+        }
+    }
+}
