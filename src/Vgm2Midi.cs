@@ -189,7 +189,7 @@ namespace Vgm2Midi
                 // register writes, in their native VGM format.
 
                 VgmStream.BaseStream.Seek( this.DataOffset, SeekOrigin.Begin );
-                this.VgmData = VgmStream.ReadBytes( ( int )FileEndOffset - 0x44 );
+                this.VgmData = VgmStream.ReadBytes( ( int )( FileEndOffset + 4 - DataOffset ) );
 
 
                 // Check if we have GD3 info.
@@ -438,7 +438,7 @@ namespace Vgm2Midi
                         // Move along in the file until we've passed the loop point.
                         int OldSamplesPassed = SamplesPassed;
 
-                        while ( VgmDataPointer < ToConvert.LoopOffset - 0x1C )
+                        while ( VgmDataPointer < ToConvert.LoopOffset + 0x1C - ToConvert.DataOffset )
                         {
                             AdvanceThroughVgmFile( );
                         }
@@ -681,7 +681,7 @@ namespace Vgm2Midi
         {
             // Check we're not reaching the end of the file.
 
-            if ( ( VgmDataPointer + 1 ) >= ToConvert.VgmData.Length )
+            if ( VgmDataPointer >= ToConvert.VgmData.Length )
             {
                 StillWorking = false;
                 // Anything could be returned really - we're not going to use this value
