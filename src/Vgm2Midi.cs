@@ -890,7 +890,7 @@ namespace Vgm2Midi
                             {
                                 if ( LastLevelPlayed[i] != 15 )
                                 {
-                                    KeyRelease( i, LastKeysPressed[i] );
+                                    KeyRelease( LastChannelNumber[i], LastKeysPressed[i] );
                                 }
 
                                 LastLevelPlayed[i] = SN76489.Levels[i];
@@ -909,7 +909,7 @@ namespace Vgm2Midi
                                         // If this is a new key then release the old key...
                                         if ( LastLevelPlayed[i] != 15 )
                                         {
-                                            KeyRelease( i, LastKeysPressed[i] );
+                                            KeyRelease( LastChannelNumber[i], LastKeysPressed[i] );
                                         }
                                         KeyPress( channelNum, midi_note, volume );
                                     }

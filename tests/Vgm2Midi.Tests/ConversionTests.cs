@@ -31,6 +31,23 @@ namespace Vgm2Midi.Tests
         }
 
         [Fact]
+        public void FixedRateNoiseIsPercussionOnChannel9( )
+        {
+            // Rates 0-2 in turn, then rate 3 at tone 2's period, each switched on and off.
+            var Data = Tone( 2, A440 ).ToList( );
+
+            for ( int Rate = 0; Rate < 4; Rate++ )
+            {
+                Data.AddRange( new[] { Psg( 0xE0 | Rate ), Level( 3, 0 ), Wait( 100 ), Level( 3, 15 ), Wait( 100 ) }.SelectMany( b => b ) );
+            }
+
+            var Events = Convert( File( Data.Append( ( byte )0x66 ).ToArray( ), LsfrWidth: 15 ), "-p", "60", "61", "62" );
+
+            // A440 over the header's register width of 15 is 29.4 Hz, key 22 (with the default 16, key 21).
+            Assert.Equal( new[] { "on 9 60", "off 9 60", "on 9 61", "off 9 61", "on 9 62", "off 9 62", "on 3 22", "off 3 22" }, Keys( Events ) );
+        }
+
+        [Fact]
         public void Ym2413ChannelsPlayTheirInstruments( )
         {
             // F-number 290, block 4, key on: A440 at the NTSC clock.
