@@ -21,7 +21,7 @@ namespace Vgm2Midi.Tests
         [Fact]
         public void PsgTonesBecomeNotesOnTheirChannels( )
         {
-            var Events = Convert( File( TwoTones( ) ) );
+            var Events = Convert( Make( TwoTones( ) ) );
 
             Assert.Equal( new[] { "0 on 0 69", "100 on 1 81", "300 off 0 69", "500 off 1 81" }, Keys( Events, true ) );
             Assert.Equal( 120, Events.First( e => e.Kind == 0x90 ).Data2 );
@@ -41,7 +41,7 @@ namespace Vgm2Midi.Tests
                 Data.AddRange( new[] { Psg( 0xE0 | Rate ), Level( 3, 0 ), Wait( 100 ), Level( 3, 15 ), Wait( 100 ) }.SelectMany( b => b ) );
             }
 
-            var Events = Convert( File( Data.Append( ( byte )0x66 ).ToArray( ), LsfrWidth: 15 ), "-p", "60", "61", "62" );
+            var Events = Convert( Make( Data.Append( ( byte )0x66 ).ToArray( ), LsfrWidth: 15 ), "-p", "60", "61", "62" );
 
             // A440 over the header's register width of 15 is 29.4 Hz, key 22 (with the default 16, key 21).
             Assert.Equal( new[] { "on 9 60", "off 9 60", "on 9 61", "off 9 61", "on 9 62", "off 9 62", "on 3 22", "off 3 22" }, Keys( Events ) );
@@ -56,7 +56,7 @@ namespace Vgm2Midi.Tests
                                   Ym( 0x01, 0x02 ), Ym( 0x12, 290 & 0xFF ), Ym( 0x32, 0x00 ), Ym( 0x22, 0x18 | 290 >> 8 ), Wait( 100 ), new byte[] { 0x66 } }
                                   .SelectMany( b => b ).ToArray( );
 
-            var Events = Convert( File( Data, Ym2413Clock: 3579545 ) );
+            var Events = Convert( Make( Data, Ym2413Clock: 3579545 ) );
 
             // Violin on channel 4; the oboe's carrier and a user instrument with MULT 2 play an octave up.
             Assert.Equal( new[] { "0 on 4 69", "1000 off 4 69", "1100 on 5 81", "1200 on 6 81" }, Keys( Events, true ) );
@@ -68,10 +68,10 @@ namespace Vgm2Midi.Tests
         public void VgzConvertsLikeVgmAndShowsTags( )
         {
             string Folder = NewFolder( );
-            byte[] Bytes = File( TwoTones( ), Gd3: new[] { "Track", "", "Game", "", "Sega Master System", "", "Author", "", "1986", "Me", "" } );
-            System.IO.File.WriteAllBytes( Path.Combine( Folder, "plain.vgm" ), Bytes );
+            byte[] Bytes = Make( TwoTones( ), Gd3: new[] { "Track", "", "Game", "", "Sega Master System", "", "Author", "", "1986", "Me", "" } );
+            File.WriteAllBytes( Path.Combine( Folder, "plain.vgm" ), Bytes );
 
-            using ( var Zipped = new GZipStream( System.IO.File.Create( Path.Combine( Folder, "zipped.vgz" ) ), CompressionMode.Compress ) )
+            using ( var Zipped = new GZipStream( File.Create( Path.Combine( Folder, "zipped.vgz" ) ), CompressionMode.Compress ) )
             {
                 Zipped.Write( Bytes );
             }
@@ -79,8 +79,8 @@ namespace Vgm2Midi.Tests
             Run( Folder, "plain.vgm" );
             Assert.Contains( "Converting: Game - Track [Author]", Run( Folder, "zipped.vgz" ) );
 
-            byte[] Midi = System.IO.File.ReadAllBytes( Path.Combine( Folder, "zipped.mid" ) );
-            Assert.Equal( System.IO.File.ReadAllBytes( Path.Combine( Folder, "plain.mid" ) ), Midi );
+            byte[] Midi = File.ReadAllBytes( Path.Combine( Folder, "zipped.mid" ) );
+            Assert.Equal( File.ReadAllBytes( Path.Combine( Folder, "plain.mid" ) ), Midi );
             Assert.Equal( 4, Keys( ReadMidi( Midi ) ).Count );
         }
 
@@ -90,12 +90,12 @@ namespace Vgm2Midi.Tests
         public void SwitchesAndDefaultsSetPatchesKeysPanAndVolume( bool FromDefaults )
         {
             string Folder = NewFolder( );
-            System.IO.File.WriteAllBytes( Path.Combine( Folder, "song.vgm" ), File( TwoTones( ) ) );
+            File.WriteAllBytes( Path.Combine( Folder, "song.vgm" ), Make( TwoTones( ) ) );
             string Output;
 
             if ( FromDefaults )
             {
-                System.IO.File.WriteAllText( Path.Combine( Folder, "defaults.txt" ),
+                File.WriteAllText( Path.Combine( Folder, "defaults.txt" ),
                     "; my defaults\nInstrument0 = 1\ninstrument1=2\ninstrument2=3\ninstrument3=4\na440=57\n" +
                     "stereo0=10\nstereo1=20\nstereo2=30\nstereo3=40\nvolume0=100\nvolume1=90 ; quieter\nvolume2=80\nvolume3=70\nbogus=1\n" );
                 Output = Run( Folder, "song.vgm" );
@@ -107,7 +107,7 @@ namespace Vgm2Midi.Tests
                 Output = Run( Folder, "-i", "1", "2", "3", "4", "-a", "57", "-s", "10", "20", "30", "40", "-v", "100", "90", "80", "70", "song.vgm" );
             }
 
-            var Events = ReadMidi( System.IO.File.ReadAllBytes( Path.Combine( Folder, "song.mid" ) ) );
+            var Events = ReadMidi( File.ReadAllBytes( Path.Combine( Folder, "song.mid" ) ) );
 
             Assert.Equal( new[] { "0 0", "1 1", "2 2", "3 3" }, Events.Where( e => e.Kind == 0xC0 ).Select( e => e.Channel + " " + e.Data1 ) );
             Assert.Equal( new[] { "on 0 57", "on 1 69", "off 0 57", "off 1 69" }, Keys( Events ) );
@@ -128,13 +128,13 @@ namespace Vgm2Midi.Tests
             Assert.Contains( "No filename specified!", Run( Folder, "-a", "60" ) );
 
             // A gzipped file that holds no VGM.
-            using ( var Zipped = new GZipStream( System.IO.File.Create( Path.Combine( Folder, "song.vgz" ) ), CompressionMode.Compress ) )
+            using ( var Zipped = new GZipStream( File.Create( Path.Combine( Folder, "song.vgz" ) ), CompressionMode.Compress ) )
             {
                 Zipped.Write( "RIFF and more"u8 );
             }
 
             Assert.Contains( "Error loading VGM file: File does not have a valid VGM header.", Run( Folder, "song.vgz" ) );
-            Assert.False( System.IO.File.Exists( Path.Combine( Folder, "song.mid" ) ) );
+            Assert.False( File.Exists( Path.Combine( Folder, "song.mid" ) ) );
         }
     }
 }

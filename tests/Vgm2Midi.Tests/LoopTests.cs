@@ -24,7 +24,7 @@ namespace Vgm2Midi.Tests
             byte[] Intro = Note( 60 ).ToArray( );
             byte[] Data = Intro.Concat( Body.SelectMany( Note ) ).Append( ( byte )0x66 ).ToArray( );
 
-            return File( Data, Version, LoopAt: Intro.Length );
+            return Make( Data, Version, LoopAt: Intro.Length );
         }
 
         [Fact]

@@ -41,7 +41,7 @@ namespace Vgm2Midi.Tests
         }
 
         // A whole file: LoopAt is an index into Data, or -1 for no loop.
-        public static byte[] File( byte[] Data, int Version = 0x150, int LoopAt = -1, uint Ym2413Clock = 0, byte LsfrWidth = 16, string[] Gd3 = null )
+        public static byte[] Make( byte[] Data, int Version = 0x150, int LoopAt = -1, uint Ym2413Clock = 0, byte LsfrWidth = 16, string[] Gd3 = null )
         {
             int HeaderSize = Version >= 0x150 ? 0x80 : 0x40;
             var Tag = new List<byte>( );
@@ -115,10 +115,10 @@ namespace Vgm2Midi.Tests
         public static List<MidiEvent> Convert( byte[] Bytes, params string[] Args )
         {
             string Folder = NewFolder( );
-            System.IO.File.WriteAllBytes( Path.Combine( Folder, "song.vgm" ), Bytes );
+            File.WriteAllBytes( Path.Combine( Folder, "song.vgm" ), Bytes );
             Run( Folder, Args.Append( "song.vgm" ).ToArray( ) );
 
-            return ReadMidi( System.IO.File.ReadAllBytes( Path.Combine( Folder, "song.mid" ) ) );
+            return ReadMidi( File.ReadAllBytes( Path.Combine( Folder, "song.mid" ) ) );
         }
 
         public static List<MidiEvent> ReadMidi( byte[] Midi )
