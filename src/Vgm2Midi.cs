@@ -304,6 +304,7 @@ namespace Vgm2Midi
         private static bool StillWorking = true;
         private static int SamplesPassed = 0;
         private static int LastMidiWrite = 0;
+        private static int LastMidiUpdate = 0;
         private static int VgmDataPointer = 0;
         private static int LoopCount = 1;
 
@@ -806,7 +807,7 @@ namespace Vgm2Midi
             // Firstly, the SN...
             if ( FadingOut )
             {
-                FadeoutTime -= ( SamplesPassed - LastMidiWrite ) / 44.1d;
+                FadeoutTime -= ( SamplesPassed - LastMidiUpdate ) / 44.1d;
 
                 if ( FadeoutTime < 0 )
                 {
@@ -814,6 +815,8 @@ namespace Vgm2Midi
                     StillWorking = false;
                 }
             }
+
+            LastMidiUpdate = SamplesPassed;
 
             if ( ToConvert.PsgSpeed != 0 )
             {

@@ -46,6 +46,16 @@ namespace Vgm2Midi.Tests
         }
 
         [Fact]
+        public void FadeoutLastsItsTimeThroughSilence( )
+        {
+            // The loop: a note, then 400 ms of silence in 10 ms waits; fading over a second replays it three times.
+            byte[] Data = Note( 69 ).Concat( Enumerable.Repeat( Wait( 441 ), 40 ).SelectMany( w => w ) ).Append( ( byte )0x66 ).ToArray( );
+            var Presses = Keys( Convert( Make( Data, LoopAt: 0 ), "-l", "1", "-f", "1000" ), true ).Where( k => k.Contains( "on" ) );
+
+            Assert.Equal( new[] { "0 on 0 69", "17750 on 0 69", "35500 on 0 69", "53250 on 0 69" }, Presses );
+        }
+
+        [Fact]
         public void OldFileWithoutTagsEndsAndLoops( )
         {
             var Notes = Keys( Convert( Song( 0x101 ) ) );
