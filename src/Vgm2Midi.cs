@@ -33,7 +33,7 @@ namespace Vgm2Midi
         private uint FileEndOffset;
         public decimal VgmVersionNumber;
         public uint PsgSpeed;
-        public uint Y2413Speed;
+        public uint Ym2413Speed;
         private uint Gd3TagOffset;
         public uint SampleCount;
 
@@ -41,8 +41,8 @@ namespace Vgm2Midi
         public uint LoopSamples;
         private uint RecordingRate;
 
-        public ushort LsfrTappedBits = 9;
-        public byte LsfrWidth = 16;
+        public ushort LfsrTappedBits = 9;
+        public byte LfsrWidth = 16;
         public uint DataOffset = 0x40;
 
         private uint Gd3Version;
@@ -157,7 +157,7 @@ namespace Vgm2Midi
                 this.VgmVersionNumber = Major + ( decimal )Minor / 100;
 
                 this.PsgSpeed = VgmStream.ReadUInt32( );
-                this.Y2413Speed = VgmStream.ReadUInt32( );
+                this.Ym2413Speed = VgmStream.ReadUInt32( );
 
                 this.Gd3TagOffset = VgmStream.ReadUInt32( );
                 this.SampleCount = VgmStream.ReadUInt32( );
@@ -172,8 +172,8 @@ namespace Vgm2Midi
                 if ( VgmVersionNumber >= 1.10M )
                 {
                     VgmStream.BaseStream.Seek( 0x28, SeekOrigin.Begin );
-                    LsfrTappedBits = VgmStream.ReadUInt16( );
-                    LsfrWidth = VgmStream.ReadByte( );
+                    LfsrTappedBits = VgmStream.ReadUInt16( );
+                    LfsrWidth = VgmStream.ReadByte( );
                 }
 
                 // In version 1.50, there's an offset marker at 0x34 for the data stream.
@@ -830,15 +830,15 @@ namespace Vgm2Midi
                         {
                             // Calculate the frequency.
 
-                            decimal bloody_hell = ( ( ( decimal )ToConvert.PsgSpeed * FreqScaleFactor ) / ( 32M * ( decimal )( SN76489.ToneReg[i == 3 ? 2 : i] ) ) );
+                            decimal frequency = ( ( ( decimal )ToConvert.PsgSpeed * FreqScaleFactor ) / ( 32M * ( decimal )( SN76489.ToneReg[i == 3 ? 2 : i] ) ) );
 
                             // Noise fudging to I/can only assume/ produce white noise and a variation
                             if ( i == 3 )
                             {
-                                bloody_hell /= ( decimal )ToConvert.LsfrWidth;
+                                frequency /= ( decimal )ToConvert.LfsrWidth;
                             }
 
-                            decimal note = 12 * ( decimal )Math.Log( ( double )bloody_hell, 2.0 );
+                            decimal note = 12 * ( decimal )Math.Log( ( double )frequency, 2.0 );
 
                             // Calculate the note and the pitch wheel changes needed.
                             int midi_note = 0;
@@ -1003,7 +1003,7 @@ namespace Vgm2Midi
 
             // Now, to deal with the YM2413...
 
-            if ( ToConvert.Y2413Speed != 0 )
+            if ( ToConvert.Ym2413Speed != 0 )
             {
                 int channel = 4;
 
@@ -1030,9 +1030,9 @@ namespace Vgm2Midi
 
                     if ( baseFreq != 0 )
                     {
-                        decimal diff = 12 * ( decimal )Math.Log( ( double )baseFreq, 2.0 );
-                        midi_note = ( int )Math.Round( diff, 0 );
-                        decimal difference = diff - midi_note;
+                        decimal note = 12 * ( decimal )Math.Log( ( double )baseFreq, 2.0 );
+                        midi_note = ( int )Math.Round( note, 0 );
+                        decimal difference = note - midi_note;
 
                         pitchwheel = 0x2000 + ( int )( difference * 4096 );
 
@@ -1378,7 +1378,7 @@ namespace Vgm2Midi
 
             MidiData = new List<byte>( );
 
-            YM2413.OpllClock = ToConvert.Y2413Speed;
+            YM2413.OpllClock = ToConvert.Ym2413Speed;
 
             OutMidiFile.Write( "MThd".ToCharArray( ) );                   // Write the MIDI header
             OutMidiFile.Write( new byte[] { 0, 0, 0, 6 } );               // Header chunk size = 6

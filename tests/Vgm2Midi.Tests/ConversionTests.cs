@@ -41,7 +41,7 @@ namespace Vgm2Midi.Tests
                 Data.AddRange( new[] { Psg( 0xE0 | Rate ), Level( 3, 0 ), Wait( 100 ), Level( 3, 15 ), Wait( 100 ) }.SelectMany( b => b ) );
             }
 
-            var Events = Convert( Make( Data.Append( ( byte )0x66 ).ToArray( ), LsfrWidth: 15 ), "-p", "60", "61", "62" );
+            var Events = Convert( Make( Data.Append( ( byte )0x66 ).ToArray( ), LfsrWidth: 15 ), "-p", "60", "61", "62" );
 
             // A440 over the header's register width of 15 is 29.4 Hz, key 22 (with the default 16, key 21).
             Assert.Equal( new[] { "on 9 60", "off 9 60", "on 9 61", "off 9 61", "on 9 62", "off 9 62", "on 3 22", "off 3 22" }, Keys( Events ) );

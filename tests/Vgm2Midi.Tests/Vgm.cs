@@ -41,7 +41,7 @@ namespace Vgm2Midi.Tests
         }
 
         // A whole file: LoopAt is an index into Data, or -1 for no loop.
-        public static byte[] Make( byte[] Data, int Version = 0x150, int LoopAt = -1, uint Ym2413Clock = 0, byte LsfrWidth = 16, string[] Gd3 = null )
+        public static byte[] Make( byte[] Data, int Version = 0x150, int LoopAt = -1, uint Ym2413Clock = 0, byte LfsrWidth = 16, string[] Gd3 = null )
         {
             int HeaderSize = Version >= 0x150 ? 0x80 : 0x40;
             var Tag = new List<byte>( );
@@ -73,7 +73,7 @@ namespace Vgm2Midi.Tests
                 Put( 0x20, 1000 );
             }
 
-            Header[0x2A] = LsfrWidth;
+            Header[0x2A] = LfsrWidth;
 
             if ( Version >= 0x150 )
             {
