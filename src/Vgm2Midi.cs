@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
-using System.Collections;
 using System.IO.Compression;
 
 namespace Vgm2Midi
@@ -218,7 +217,7 @@ namespace Vgm2Midi
 
                     // Now, read the bytes - each string has the same format: Unicode, terminated in an 0000. The first string is in English, the second is Japanese.
 
-                    int TagBytesLeft = ( int )( Gd3Size );
+                    int TagBytesLeft = ( int )Gd3Size;
                     int LoopCounter = 0;
 
                     while ( TagBytesLeft > 0 )
@@ -744,7 +743,7 @@ namespace Vgm2Midi
         {
             WriteTime( );
             MidiData.Add( ( byte )( ( byte )MidiMessage.ControlChange | Channel ) );
-            MidiData.Add( ( byte )0x0A );
+            MidiData.Add( 0x0A );
             MidiData.Add( ( byte )Pan );
         }
 
@@ -752,17 +751,13 @@ namespace Vgm2Midi
         {
             WriteTime( );
             MidiData.Add( ( byte )( ( byte )MidiMessage.ControlChange | Channel ) );
-            MidiData.Add( ( byte )0x07 );
+            MidiData.Add( 0x07 );
             MidiData.Add( ( byte )Volume );
         }
 
-        private static int MidiTimeDelay = 0;
-
         private static void WriteTime( )
         {
-            MidiTimeDelay = SamplesPassed - LastMidiWrite;
-
-            WriteVariableLengthValue( ( uint )MidiTimeDelay );
+            WriteVariableLengthValue( ( uint )( SamplesPassed - LastMidiWrite ) );
             LastMidiWrite = SamplesPassed;
         }
 
@@ -781,7 +776,7 @@ namespace Vgm2Midi
             {
                 MidiData.Add( ( byte )( v & 0xFF ) );
 
-                if ( ( ( v & 0x80 ) != 0 ) == false )
+                if ( ( v & 0x80 ) == 0 )
                 {
                     break;
                 }
@@ -830,12 +825,12 @@ namespace Vgm2Midi
                         {
                             // Calculate the frequency.
 
-                            decimal frequency = ( ( ( decimal )ToConvert.PsgSpeed * FreqScaleFactor ) / ( 32M * ( decimal )( SN76489.ToneReg[i == 3 ? 2 : i] ) ) );
+                            decimal frequency = ( ( ToConvert.PsgSpeed * FreqScaleFactor ) / ( 32M * SN76489.ToneReg[i == 3 ? 2 : i] ) );
 
                             // Noise fudging to I/can only assume/ produce white noise and a variation
                             if ( i == 3 )
                             {
-                                frequency /= ( decimal )ToConvert.LfsrWidth;
+                                frequency /= ToConvert.LfsrWidth;
                             }
 
                             decimal note = 12 * ( decimal )Math.Log( ( double )frequency, 2.0 );
@@ -981,7 +976,7 @@ namespace Vgm2Midi
 
                             if ( FadeoutTime != OriginalFadeoutTime )
                             {
-                                Right = ( int )( ( Right ) * FadeoutTime / OriginalFadeoutTime );
+                                Right = ( int )( Right * FadeoutTime / OriginalFadeoutTime );
                             }
 
                             Right = ( int )( Math.Max( 0, Math.Min( 127, Math.Round( ( ( double )Volumes[i] * Right ) / 127, 0 ) ) ) );
@@ -1338,7 +1333,7 @@ namespace Vgm2Midi
                 return;
             }
 
-            FreqScaleFactor = ( decimal )Math.Pow( 2, ( double )( ( decimal )A440Key / 12M ) ) / 440M;
+            FreqScaleFactor = ( decimal )Math.Pow( 2, ( double )( A440Key / 12M ) ) / 440M;
 
 
             OriginalFadeoutTime = FadeoutTime;
@@ -1386,7 +1381,7 @@ namespace Vgm2Midi
             OutMidiFile.Write( new byte[] { 0, 1 } );                     // One track.
 
             // We need a song speed and PPQN set that can cleanly divide into...
-            OutMidiFile.Write( new byte[] { ( byte )0x56, 0x22 } );
+            OutMidiFile.Write( new byte[] { 0x56, 0x22 } );
 
             // Set some patches
 
